@@ -32,7 +32,7 @@ namespace TotalDelete
         readonly CheckBox trim = Check(3, "Po přepisu disku nebo oddílu poslat příkaz TRIM");
         readonly CheckBox firmwareErase = Check(4, "Po přepisu celého disku výmaz řadičem disku");
         readonly CheckBox logNames = Check(5, "Zapisovat do protokolu názvy souborů");
-        readonly Label runTitle = Caption("", 24, 20, 672, 56, 14f, Theme.Ink);
+        readonly Label runTitle = new Label { Location = new Point(24, 20), Size = new Size(672, 56), Font = Theme.Font(14f), AutoEllipsis = true };
         readonly Label stage = Caption("", 24, 96, 560, 24, 10f, Theme.Muted);
         readonly Label percent = Caption("", 596, 96, 100, 24, 10f, Theme.Ink);
         readonly Meter meter = new Meter { Location = new Point(24, 126), Size = new Size(672, 24) };
@@ -194,8 +194,8 @@ namespace TotalDelete
                     using (NativeTarget target = NativeTarget.WholeDisk(disk, options.BufferBytes, reportPath))
                     {
                         Describe(data, Engine.Overwrite(target, options, token, progress, log));
-                        if (options.FirmwareErase) Add(data, log, "Výmaz řadičem disku: " + (target.FirmwareErase() ?? "proveden"));
-                        if (options.Trim) Add(data, log, "TRIM: " + target.Trim());
+                        if (options.FirmwareErase) data.Details.Add("Výmaz řadičem disku: " + (target.FirmwareErase() ?? "proveden"));
+                        if (options.Trim) data.Details.Add("TRIM: " + target.Trim());
                     }
                 });
         }
@@ -209,7 +209,7 @@ namespace TotalDelete
                     using (NativeTarget target = NativeTarget.Volume(volume, options.BufferBytes, reportPath))
                     {
                         Describe(data, Engine.Overwrite(target, options, token, progress, log));
-                        if (options.Trim) Add(data, log, "TRIM: " + target.Trim());
+                        if (options.Trim) data.Details.Add("TRIM: " + target.Trim());
                     }
                 });
         }
@@ -231,13 +231,6 @@ namespace TotalDelete
             data.Details.Add("Přepsáno a ověřeno: " + SizeText(wiped.Bytes - wiped.FailedBytes) + " (" + wiped.Bytes + " B)");
             data.Details.Add("Nepřepsáno nebo neověřeno: " + wiped.FailedBytes + " B");
             data.Details.Add("Rozsah: " + wiped.Scope);
-        }
-
-        static void Add(CertificateData data, TextWriter log, string line)
-        {
-            data.Details.Add(line);
-            log.WriteLine(line);
-            log.Flush();
         }
 
         Settings ReadSettings()
