@@ -18,13 +18,14 @@ namespace TotalDelete
         /// </summary>
         delegate void Job(Settings options, CancellationToken cancel, Action<ProgressInfo> progress, TextWriter log, string reportPath, CertificateData result);
 
-        readonly Panel disksPage = Page(), settingsPage = Page(), runPage = Page();
+        readonly Panel disksPage = Page(), filesPage = Page(), settingsPage = Page(), runPage = Page();
         readonly List<UiButton> navigation = new List<UiButton>();
         readonly ListView disks = new ListView { Location = new Point(24, 64), Size = new Size(672, 384), View = View.Details, FullRowSelect = true, HideSelection = false, MultiSelect = false };
         readonly Label catalogError = Caption("", 24, 454, 672, 36, 9f, Theme.Bad);
         readonly UiButton wipeDisk = new UiButton { Text = "Přepsat disk", Glyph = "disk", Danger = true, Enabled = false, Location = new Point(160, 496), Size = new Size(170, 40) };
         readonly UiButton wipeVolume = new UiButton { Text = "Přepsat oddíl", Glyph = "partition", Danger = true, Enabled = false, Location = new Point(342, 496), Size = new Size(170, 40) };
         readonly UiButton wipeFree = new UiButton { Text = "Volné místo", Glyph = "sparkle", Primary = true, Enabled = false, Location = new Point(524, 496), Size = new Size(172, 40) };
+        readonly ListBox chosen = new ListBox { Location = new Point(24, 64), Size = new Size(672, 400), SelectionMode = SelectionMode.MultiExtended, HorizontalScrollbar = true };
         readonly NumericUpDown passes = Number(0), block = Number(1), reserve = Number(2);
         readonly CheckBox continueOnError = Check(0, "Pokračovat přes vadné sektory (zapsat je do protokolu)");
         readonly CheckBox wipeMft = Check(1, "U volného místa NTFS vyčistit i volné záznamy MFT");
@@ -62,6 +63,7 @@ namespace TotalDelete
             side.Controls.Add(Caption("TotalDelete", 64, 26, 130, 26, 12f, Theme.Ink));
             Controls.Add(side);
             AddPage(side, "Disky", "disk", disksPage);
+            AddPage(side, "Soubory", "file", filesPage);
             AddPage(side, "Nastavení", "gear", settingsPage);
 
             disksPage.Controls.Add(Caption("Disky a oddíly", 24, 20, 672, 32, 14f, Theme.Ink));
@@ -75,6 +77,17 @@ namespace TotalDelete
             wipeVolume.Click += (sender, e) => WipeVolume((VolumeItem)disks.SelectedItems[0].Tag);
             wipeFree.Click += (sender, e) => WipeFree((VolumeItem)disks.SelectedItems[0].Tag);
             disksPage.Controls.AddRange(new Control[] { disks, catalogError, refresh, wipeDisk, wipeVolume, wipeFree });
+
+            filesPage.Controls.Add(Caption("Soubory a složky ke skartaci", 24, 20, 672, 32, 14f, Theme.Ink));
+            UiButton addFiles = new UiButton { Text = "Přidat soubory", Glyph = "plus", Location = new Point(24, 496), Size = new Size(160, 40) };
+            UiButton addFolder = new UiButton { Text = "Přidat složku", Glyph = "folder", Location = new Point(196, 496), Size = new Size(160, 40) };
+            UiButton remove = new UiButton { Text = "Odebrat", Glyph = "minus", Location = new Point(368, 496), Size = new Size(120, 40) };
+            UiButton shred = new UiButton { Text = "Skartovat", Glyph = "trash", Danger = true, Location = new Point(526, 496), Size = new Size(170, 40) };
+            addFiles.Click += (sender, e) => AddFiles();
+            addFolder.Click += (sender, e) => AddFolder();
+            remove.Click += (sender, e) => { for (int i = chosen.SelectedIndices.Count - 1; i >= 0; i--) chosen.Items.RemoveAt(chosen.SelectedIndices[i]); };
+            shred.Click += (sender, e) => Shred();
+            filesPage.Controls.AddRange(new Control[] { chosen, addFiles, addFolder, remove, shred });
 
             settingsPage.Controls.Add(Caption("Nastavení", 24, 20, 672, 32, 14f, Theme.Ink));
             string[] numbers = { "Počet průchodů (1–7)", "Velikost bloku (KiB, násobek 4)", "Rezerva volného místa (MiB)" };
@@ -98,7 +111,7 @@ namespace TotalDelete
             tick.Tick += (sender, e) => ShowProgress();
             runPage.Controls.AddRange(new Control[] { runTitle, stage, percent, meter, stop, resultGlyph, result, certificate, back });
 
-            Controls.AddRange(new Control[] { disksPage, settingsPage, runPage });
+            Controls.AddRange(new Control[] { disksPage, filesPage, settingsPage, runPage });
             FormClosing += (sender, e) =>
             {
                 // Closing the window would end the worker thread in the middle of a write.
@@ -133,7 +146,7 @@ namespace TotalDelete
 
         void Show(Panel page)
         {
-            foreach (Panel p in new[] { disksPage, settingsPage, runPage }) p.Visible = p == page;
+            foreach (Panel p in new[] { disksPage, filesPage, settingsPage, runPage }) p.Visible = p == page;
         }
 
         /// <summary>Decimal units, as disk makers count: 16 000 000 000 B is 16,0 GB.</summary>
@@ -224,6 +237,45 @@ namespace TotalDelete
                         path => NativeTarget.TempFile(path, options.BufferBytes), () => Native.Settle(root), () => Native.MftSize(root))));
         }
 
+        void AddFiles()
+        {
+            using (OpenFileDialog dialog = new OpenFileDialog { Multiselect = true, Title = "Soubory ke skartaci" })
+                if (dialog.ShowDialog(this) == DialogResult.OK)
+                    foreach (string path in dialog.FileNames) if (!chosen.Items.Contains(path)) chosen.Items.Add(path);
+        }
+
+        void AddFolder()
+        {
+            using (FolderBrowserDialog dialog = new FolderBrowserDialog { Description = "Složka ke skartaci i s celým obsahem" })
+                if (dialog.ShowDialog(this) == DialogResult.OK && !chosen.Items.Contains(dialog.SelectedPath)) chosen.Items.Add(dialog.SelectedPath);
+        }
+
+        void Shred()
+        {
+            if (chosen.Items.Count == 0)
+            {
+                MessageBox.Show(this, "Nejprve přidejte soubory nebo složky ke skartaci.", Text, MessageBoxButtons.OK, MessageBoxIcon.Information);
+                return;
+            }
+            string[] paths = new string[chosen.Items.Count];
+            chosen.Items.CopyTo(paths, 0);
+            Run("Skartace souborů a složek", paths,
+                "Vybrané položky (" + paths.Length + ") budou přepsány a odstraněny, složky i s celým obsahem.",
+                "Skartovat", (options, token, progress, log, reportPath, data) =>
+                {
+                    ShredResult shred = Shredder.Shred(paths, options, token, progress, log);
+                    data.Bytes = shred.Bytes;
+                    data.Success = shred.Failed.Count == 0;
+                    data.Details.Add("Souborů: " + shred.Files + ", složek: " + shred.Folders + ", odkazů: " + shred.Links + ", datových proudů: " + shred.Streams);
+                    data.Details.Add("Přepsáno a ověřeno: " + SizeText(shred.Bytes) + " (" + shred.Bytes + " B)");
+                    if (shred.CloudOnly > 0) data.Details.Add("Jen v cloudu, odstraněno bez přepisu: " + shred.CloudOnly);
+                    if (shred.NotInPlace > 0) data.Details.Add("Komprimované, řídké nebo šifrované (přepis nemusel zasáhnout původní místo): " + shred.NotInPlace);
+                    if (shred.CacheVerified > 0) data.Details.Add("Ověřeno přes mezipaměť systému: " + shred.CacheVerified);
+                    if (shred.ForeignFileSystem > 0) data.Details.Add("Na jiném souborovém systému než NTFS, FAT a exFAT: " + shred.ForeignFileSystem);
+                    foreach (string failure in shred.Failed) data.Details.Add("Selhalo: " + failure);
+                }, true);
+        }
+
         static void Describe(CertificateData data, WipeResult wiped)
         {
             data.Bytes = wiped.Bytes;
@@ -256,7 +308,7 @@ namespace TotalDelete
         /// Checks the settings, asks, then runs the job on a background thread with a log file of
         /// its own; the run page shows its progress until the result replaces it.
         /// </summary>
-        void Run(string mode, string[] target, string question, string yesLabel, Job job)
+        void Run(string mode, string[] target, string question, string yesLabel, Job job, bool fileNames = false)
         {
             Settings options = ReadSettings();
             try { options.Validate(); }
@@ -285,7 +337,8 @@ namespace TotalDelete
             log.WriteLine("TotalDelete " + data.Version + " · " + Environment.MachineName + " · " + Environment.UserName);
             log.WriteLine("Zahájeno: " + started.ToString("d. M. yyyy H:mm:ss"));
             log.WriteLine("Režim: " + mode);
-            foreach (string line in target) log.WriteLine("Cíl: " + line);
+            if (fileNames && !options.LogNames) log.WriteLine("Cíl: vybrané položky (" + target.Length + "), názvy se podle nastavení nezapisují");
+            else foreach (string line in target) log.WriteLine("Cíl: " + line);
             log.WriteLine("Metoda: " + data.Method + (options.ContinueOnError ? "; pokračovat přes vadné sektory" : ""));
             log.Flush();
 
@@ -321,7 +374,8 @@ namespace TotalDelete
                     data.Finished = DateTime.Now;
                     try
                     {
-                        foreach (string line in data.Details) log.WriteLine(line);
+                        // The shredder has logged its counts already; the details name the failed files.
+                        if (!fileNames || options.LogNames) foreach (string line in data.Details) log.WriteLine(line);
                         log.WriteLine("Výsledek: " + (data.Success ? "OK" : "NEÚSPĚCH") + " · dokončeno " + data.Finished.ToString("d. M. yyyy H:mm:ss"));
                         log.Dispose();
                     }
@@ -348,6 +402,8 @@ namespace TotalDelete
             running = false;
             last = data;
             foreach (UiButton button in navigation) button.Enabled = true;
+            for (int i = chosen.Items.Count - 1; i >= 0; i--)
+                if (!File.Exists((string)chosen.Items[i]) && !Directory.Exists((string)chosen.Items[i])) chosen.Items.RemoveAt(i);
             stop.Visible = false;
             if (data.Success) meter.Value = 1000;
             stage.Text = data.Success ? "Hotovo" : "Nedokončeno";

@@ -16,7 +16,7 @@ namespace TotalDelete.Tests
         const int Mega = 1024 * 1024;
 
         /// <summary>A system disk 0 with C, and disk 1 with E at 1 MiB and a volume without a letter at 5 MiB.</summary>
-        static string Machine()
+        internal static string Machine(string systemFileSystem = "NTFS")
         {
             string folder = Path.Combine(Path.GetTempPath(), "td-machine-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
@@ -24,7 +24,7 @@ namespace TotalDelete.Tests
             File.WriteAllLines(file, new[]
             {
                 "disk 0 16M 512 boot,system SYS-1 System disk",
-                "volume C 0 1M 15M NTFS Windows",
+                "volume C 0 1M 15M " + systemFileSystem + " Windows",
                 "disk 1 8M 512 - USB-7 USB stick",
                 "volume E 1 1M 4M exFAT DATA",
                 "volume - 1 5M 3M NTFS"
