@@ -667,7 +667,12 @@ intptr_t FindFirstFileW(const wchar16 *pattern, FindData *data)
         w.path[n - 2] = 0;
         DIR *dir = opendir(w.path);
         struct dirent *e;
-        if (!dir) { free(h); errno = errno == ENOENT ? E_PATH : win(errno, w.path); return -1; }
+        if (!dir) {
+            int code = errno == ENOENT ? E_PATH : win(errno, w.path);
+            free(h);
+            errno = code;
+            return -1;
+        }
         while ((e = readdir(dir))) {
             size_t length = strlen(e->d_name);
             /* Stream siblings belong to their file, and "." and ".." are left out. */
@@ -679,7 +684,7 @@ intptr_t FindFirstFileW(const wchar16 *pattern, FindData *data)
         snprintf(h->path, sizeof h->path, "%s", w.path);
     } else {
         char folder[PATH_MAX], base[PATH_MAX];
-        if (lstat(w.path, &st)) { free(h); errno = win(errno, w.path); return -1; }
+        if (lstat(w.path, &st)) { int code = win(errno, w.path); free(h); errno = code; return -1; }
         snprintf(folder, sizeof folder, "%s", w.path);
         snprintf(base, sizeof base, "%s", w.path);
         snprintf(h->path, sizeof h->path, "%s", dirname(folder));
