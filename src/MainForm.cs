@@ -150,7 +150,7 @@ namespace TotalDelete
         }
 
         /// <summary>Decimal units, as disk makers count: 16 000 000 000 B is 16,0 GB.</summary>
-        internal static string SizeText(long bytes)
+        static string SizeText(long bytes)
         {
             string[] units = { "B", "kB", "MB", "GB", "TB" };
             double value = bytes;
