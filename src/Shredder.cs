@@ -79,9 +79,11 @@ namespace TotalDelete
             {
                 FileAttributes a = Native.Attributes(path);
                 uint tag = (a & FileAttributes.ReparsePoint) != 0 ? Native.ReparseTag(path) : 0;
-                bool cloud = (tag & 0xFFFF0FFF) == 0x9000001A || (a & CloudAttributes) != 0;
+                // A cloud tag alone leaves the data on this disk; only the recall and offline
+                // attributes say that it lies in the cloud.
+                bool cloudTag = (tag & 0xFFFF0FFF) == 0x9000001A, cloud = (a & CloudAttributes) != 0;
                 bool folder = (a & FileAttributes.Directory) != 0;
-                if (tag != 0 && !cloud)
+                if (tag != 0 && !cloudTag && !cloud)
                 {
                     // A symbolic link or junction goes itself; what it points at stays untouched.
                     if (folder) Native.DeleteDirectory(path);
