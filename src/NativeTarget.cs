@@ -63,16 +63,16 @@ namespace TotalDelete
                 foreach (string mount in Native.Volumes())
                     if (Native.DiskNumbersOfVolume(mount).Contains(current.Number))
                     {
-                        SafeFileHandle volume = Native.Open(mount, 0xC0000000U, 3U, 0U);
+                        SafeFileHandle volume = Native.Open(mount, Native.Read | Native.Write, Native.Share, 0U);
                         devices.Add(volume);
                         Native.Lock(volume, "Svazek na disku je používán a nelze jej uzamknout (" + mount + ")");
-                        Native.Control(volume, 0x00090020U, "Svazek nelze odpojit");
+                        Native.Control(volume, Native.DismountVolume, "Svazek nelze odpojit");
                     }
                 // The disk may change while its volumes are being locked, so the checks run again.
                 Disk recheck = Catalog.Current(current.Number);
                 Catalog.Allowed(recheck);
                 if (recheck.Identity != current.Identity) throw new IOException("Identita disku se změnila.");
-                disk = Native.Open(@"\\.\PhysicalDrive" + current.Number, 0xC0000000U, 3U, 0xA0000000U);
+                disk = Native.Open(@"\\.\PhysicalDrive" + current.Number, Native.Read | Native.Write, Native.Share, Native.WriteThrough | Native.NoBuffer);
                 long length = Native.Length(disk);
                 // Block and length must be whole sectors. For example, 512-byte sectors accept a
                 // 1048576-byte block but reject 1000.
@@ -101,7 +101,7 @@ namespace TotalDelete
                 if (selected.Root.Length > 0 && !string.Equals(Native.VolumeGuid(selected.Root), selected.Guid, StringComparison.OrdinalIgnoreCase))
                     throw new IOException("Jednotka " + selected.Root + " je teď jiný svazek. Obnovte seznam.");
                 Catalog.VolumeAllowed(selected.Guid, reportPath);
-                volume = Native.Open(selected.Device, 0xC0000000U, 3U, 0xA0000000U);
+                volume = Native.Open(selected.Device, Native.Read | Native.Write, Native.Share, Native.WriteThrough | Native.NoBuffer);
                 List<uint> numbers = Native.DiskNumbers(volume);
                 // Volumes spanning several disks are refused.
                 if (numbers.Count != 1) throw new IOException("Složené svazky nejsou podporované.");
@@ -114,9 +114,9 @@ namespace TotalDelete
                 if (length != selected.Length || (int)numbers[0] != selected.DiskNumber) throw new IOException("Velikost nebo umístění svazku se změnily. Obnovte seznam.");
                 if (disk.Sector == 0 || block % disk.Sector != 0 || length <= 0 || length % disk.Sector != 0) throw new IOException("Nepodporované zarovnání sektorů.");
                 Native.Lock(volume, "Svazek je používán a nelze jej uzamknout. Zavřete programy a okna, které z něj čtou");
-                Native.Control(volume, 0x00090020U, "Svazek nelze odpojit");
+                Native.Control(volume, Native.DismountVolume, "Svazek nelze odpojit");
                 int used;
-                if (!Native.DeviceIoControl(volume, 0x00090083U, IntPtr.Zero, 0, (byte[])null, 0, out used, IntPtr.Zero))
+                if (!Native.DeviceIoControl(volume, Native.ExtendedIO, IntPtr.Zero, 0, null, 0, out used, IntPtr.Zero))
                 {
                     int code = Marshal.GetLastWin32Error();
                     // Only these error codes are tolerated and the erase continues. Any other
@@ -139,7 +139,7 @@ namespace TotalDelete
         public static NativeTarget ExistingFile(string path, int block)
         {
             path = Native.Long(path);
-            SafeFileHandle handle = Native.Open(path, 0xC0000000U, 1U, 0x88000000U);
+            SafeFileHandle handle = Native.Open(path, Native.Read | Native.Write, Native.ShareRead, Native.WriteThrough | Native.Sequential);
             NativeTarget result = null;
             try
             {
@@ -152,7 +152,7 @@ namespace TotalDelete
                 result.Attributes = (FileAttributes)info.Attributes;
                 // This is a second handle for read-back. If it cannot be opened, reads go through
                 // the write handle and Unbuffered is cleared.
-                try { result.verify = Native.Open(path, 0x80000000U, 3U, 0x28000000U); }
+                try { result.verify = Native.Open(path, Native.Read, Native.Share, Native.NoBuffer | Native.Sequential); }
                 catch (IOException) { result.verify = null; result.Unbuffered = false; }
                 return result;
             }
@@ -167,7 +167,7 @@ namespace TotalDelete
 
         public static ITarget TempFile(string path, int block)
         {
-            SafeFileHandle h = Native.Open(Native.Long(path), 0xC0000000U, 0U, 1U, 0xA4000000U);
+            SafeFileHandle h = Native.Open(Native.Long(path), Native.Read | Native.Write, 0U, Native.CreateNew, Native.WriteThrough | Native.NoBuffer | Native.DeleteOnClose);
             // Size starts at 0 and grows as writes pass the end.
             try { return new NativeTarget(h, new List<SafeFileHandle>(), 0, block) { grows = true }; }
             catch { h.Dispose(); throw; }
@@ -257,7 +257,7 @@ namespace TotalDelete
             if (refreshLayout && !handle.IsClosed)
             {
                 int used;
-                Native.DeviceIoControl(handle, 0x00070140U, IntPtr.Zero, 0, (byte[])null, 0, out used, IntPtr.Zero);
+                Native.DeviceIoControl(handle, Native.UpdateProperties, IntPtr.Zero, 0, null, 0, out used, IntPtr.Zero);
                 refreshLayout = false;
             }
             if (verify != null) verify.Dispose();
