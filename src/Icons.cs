@@ -120,7 +120,7 @@ internal static class Icons {
                 // them.
                 float[] cx=new float[]{5,12,19};
                 for(int i=0;i<cx.Length;i++)
-                    g.FillEllipse(ink,R(box24,(float)cx[i]-1.6f,10.4f,3.2f,3.2f));
+                    g.FillEllipse(ink,R(box24,cx[i]-1.6f,10.4f,3.2f,3.2f));
                 break;
             case "play":
                 g.DrawPolygon(pen,P(box24,8,5,19,12,8,19));

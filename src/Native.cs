@@ -154,7 +154,7 @@ namespace TotalDelete
             // On failure the call returns all bits set, so the out value is meaningless whenever
             // this returns false.
             uint a = GetFileAttributesW(Long(path));
-            attributes = (FileAttributes)(int)a;
+            attributes = (FileAttributes)a;
             return a != uint.MaxValue;
         }
 
