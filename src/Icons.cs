@@ -2,10 +2,6 @@ using System;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 
-using System.Windows.Forms;
-using System.Security.Principal;
-using System.Management;
-
 namespace TotalDelete {
 /// <summary>
 /// Each icon is drawn on a 24 by 24 design grid, and every coordinate below is in grid units scaled

@@ -1,11 +1,5 @@
 using System;
-using System.Drawing;
-using System.Drawing.Drawing2D;
-
-using System.Windows.Forms;
 using System.IO;
-using System.Security.Principal;
-using System.Management;
 
 namespace TotalDelete {
 /// <summary>

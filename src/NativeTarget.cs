@@ -1,11 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Management;
 using System.Runtime.InteropServices;
-using System.Security.Cryptography;
-using System.Security.Principal;
-using System.Threading;
 using Microsoft.Win32.SafeHandles;
 
 namespace TotalDelete
